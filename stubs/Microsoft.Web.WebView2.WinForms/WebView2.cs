@@ -22,7 +22,7 @@ namespace Microsoft.Web.WebView2.WinForms
     public class WebView2 : Control
     {
         private readonly TextBox adresse = new TextBox { Dock = DockStyle.Top };
-        private readonly TextBox seite = new TextBox { Multiline = true, AutoSize = false, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill };
+        private readonly TextBox seite = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill };
 
         public WebView2()
         {
@@ -43,6 +43,8 @@ namespace Microsoft.Web.WebView2.WinForms
             await Task.Yield();
             Directory.CreateDirectory(CreationProperties.UserDataFolder);
             CoreWebView2 = new CoreWebView2(text => seite.Text = text);
+            // Mono leaves the filled page box one line high until the control is laid out again.
+            PerformLayout();
         }
 
         private void Taste(object sender, KeyEventArgs e)
