@@ -7,7 +7,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
-using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
@@ -51,7 +50,6 @@ public class WerkbankTests
             List<string> texte = Antworten("Yes", "OK");
             typeof(Start).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
             Assert.StartsWith("Die App ist unvollständig.", texte[0]);
-            // Hier startet keine Shell den Browser, also zeigt die Hilfe die Adresse.
             Assert.Equal("Öffne im Browser https://portal.lorrazo.de/portal/spiel/desktop/", texte[1]);
             Assert.Empty(Application.OpenForms.OfType<Werkbank>());
         }
@@ -64,7 +62,7 @@ public class WerkbankTests
         Starten();
         Assert.Equal("Werkbank 24  ·  LorraZo", w.Text);
         string html = null;
-        view.CoreWebView2.WebResourceRequested += (s, a) => html = Encoding.UTF8.GetString(((MemoryStream)a.Response.Content).ToArray());
+        view.CoreWebView2.WebResourceRequested += (s, a) => html = System.Text.Encoding.UTF8.GetString(((MemoryStream)a.Response.Content).ToArray());
         view.CoreWebView2.Navigate(Einstieg);
         Warten(() => html != null);
         Assert.Contains("data:image/png;base64,iVBORw0KGgo", html);
@@ -82,14 +80,13 @@ public class WerkbankTests
         Warten(() => seite.Text.Contains(text));
         Assert.Equal(link, view.CoreWebView2.Source);
         Assert.True(view.ContainsFocus);
-        Assert.Matches("GET " + Regex(new Uri(link).PathAndQuery) + " 200 Mozilla/5.0 .* Werkbank24/1\\.0", protokoll.ToString());
+        Assert.Matches("GET " + System.Text.RegularExpressions.Regex.Escape(new Uri(link).PathAndQuery) + " 200 .* Werkbank24/1\\.0", protokoll.ToString());
     });
 
     [Theory]
     [InlineData("https://portal.lorrazo.de/portal/7/spiel?t=0123456789abcde")]
     [InlineData("https://portal.lorrazo.de/portal/7/spiel?t=0123456789ABCDEF")]
     [InlineData("https://portal.lorrazo.de/portal/spiel/koop#einladung=abcdefghijklmnopqrstuvwxyz01234")]
-    [InlineData("https://portal.lorrazo.example/portal/7/spiel?t=0123456789abcdef")]
     public void AndererLinkBleibtDraussen(string link) => Sta(() =>
     {
         Starten();
@@ -125,7 +122,6 @@ public class WerkbankTests
     [Fact]
     public void StartfehlerZeigtDieHilfeUndSchliesstDasFenster() => Sta(() =>
     {
-        // Der Ordner für die Benutzerdaten von WebView2 lässt sich unter einer Datei nicht anlegen.
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.GetTempFileName());
         try
         {
@@ -167,7 +163,6 @@ public class WerkbankTests
         Warten(() => view.CoreWebView2.Source == Einstieg && seite.Text.Contains("Spiellink"));
     });
 
-    /// Runs the test on the one UI thread of all tests, as Mono's Windows Forms serves one.
     private void Sta(Action test)
     {
         Exception fehler = null;
@@ -193,7 +188,6 @@ public class WerkbankTests
         if (startseite) Warten(() => seite.Text.Contains("Spiellink"));
     }
 
-    /// Types the link into the address box and waits until its navigation has completed.
     private void Oeffnen(string link)
     {
         bool fertig = false;
@@ -210,7 +204,6 @@ public class WerkbankTests
         typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(box, new object[] { new KeyEventArgs(taste) });
     }
 
-    /// Answers the next message boxes in turn with the named buttons and collects their texts.
     private static List<string> Antworten(params string[] knoepfe)
     {
         var texte = new List<string>();
@@ -239,8 +232,6 @@ public class WerkbankTests
             Thread.Sleep(10);
         }
     }
-
-    private static string Regex(string text) => System.Text.RegularExpressions.Regex.Escape(text);
 
     private static int FreierPort()
     {

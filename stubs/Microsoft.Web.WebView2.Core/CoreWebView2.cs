@@ -1,9 +1,6 @@
 /*
- * Stand-in for the WebView2 runtime (Edge), which does not exist off Windows. It renders nothing
- * and runs no scripts: a navigation asks the NavigationStarting handlers, answers from a
- * WebResourceRequested handler or by a plain HTTP GET, hands the document's text to the control
- * and reports NavigationCompleted. WEBVIEW2_HOSTS (host=http://127.0.0.1:PORT;…) points hosts at
- * this machine. Only the members that Werkbank 24 uses are here.
+ * Stand-in for the WebView2 runtime (Edge), which does not exist off Windows: it renders nothing
+ * and runs no scripts, answers from WebResourceRequested or by HTTP GET and hands on the text.
  */
 using System;
 using System.Collections.Generic;
@@ -22,7 +19,7 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2Settings
     {
-        public string UserAgent { get; set; } = "Mozilla/5.0 (Windows NT 10.0; Win64; x64) AppleWebKit/537.36 (KHTML, like Gecko) Edg/120.0";
+        public string UserAgent { get; set; } = "Mozilla/5.0 Edg/120.0";
         public bool AreHostObjectsAllowed { get; set; }
         public bool IsWebMessageEnabled { get; set; }
         public bool AreDevToolsEnabled { get; set; }

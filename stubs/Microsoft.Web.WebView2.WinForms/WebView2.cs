@@ -1,8 +1,6 @@
 /*
- * Stand-in for the WebView2 runtime (Edge), which does not exist off Windows: a control with a
- * one-line address box (Enter navigates there, in place of a page's link form, since no scripts
- * run) above a read-only box with the shown document's text. Keys typed in either box reach the
- * control's own KeyDown first; a handled key does nothing more.
+ * Stand-in for the WebView2 runtime (Edge): an address box (Enter navigates, as no page scripts
+ * run) above the shown text; keys reach the control's own KeyDown first.
  */
 using System.Drawing;
 using System.IO;

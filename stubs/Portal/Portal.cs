@@ -1,8 +1,6 @@
 /*
- * Stand-in for the LorraZo portal (a game's server), for trying Werkbank 24 on this machine.
- * Started as `Portal.exe PORT GAME:TOKEN...`, it listens on 127.0.0.1:PORT and answers
- * /portal/GAME/spiel?t=TOKEN with 200 (right token), 403 (other token) or 404 (unknown game),
- * /portal/spiel/koop with 200 and anything else with 404, printing one line a request.
+ * Stand-in for the LorraZo portal (a game's server): `Portal.exe PORT GAME:TOKEN...` answers the
+ * game pages on 127.0.0.1:PORT with 200, 403 or 404, and the coop page, printing each request.
  */
 using System;
 using System.Net;
