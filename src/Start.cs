@@ -131,7 +131,7 @@ internal sealed class Werkbank : Form
             // Uses the CreationProperties set in the constructor; CoreWebView2 is only usable
             // after this completes.
             await spiel.EnsureCoreWebView2Async();
-            if (IsDisposed) return; // Fenster während des WebView-Starts geschlossen: nicht aufs entsorgte Kontrollement greifen.
+            if (IsDisposed) return; // Fenster während des WebView-Starts geschlossen: nicht aufs entsorgte Control greifen.
 
             CoreWebView2 web = spiel.CoreWebView2;
             // Die Spielseite bleibt vollständig Portalcode. WebView2 ergänzt nur den App-Bezeichner; keine Brücke, keine Downloads, kein Formularabgriff.
