@@ -39,6 +39,7 @@ public class WerkbankTests
     private Werkbank w;
     private WebView2 view;
     private TextBox adresse, seite;
+    private System.Windows.Forms.Timer uhr;
 
     [Fact]
     public void UnvollstaendigeAppZeigtNurDieHilfe() => Sta(() =>
@@ -171,7 +172,7 @@ public class WerkbankTests
         {
             try { test(); }
             catch (Exception e) { fehler = e; }
-            finally { w?.Dispose(); fertig.Set(); }
+            finally { uhr?.Stop(); w?.Dispose(); fertig.Set(); }
         });
         fertig.Wait();
         if (fehler != null) ExceptionDispatchInfo.Capture(fehler).Throw();
@@ -204,11 +205,11 @@ public class WerkbankTests
         typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(box, new object[] { new KeyEventArgs(taste) });
     }
 
-    private static List<string> Antworten(params string[] knoepfe)
+    private List<string> Antworten(params string[] knoepfe)
     {
         var texte = new List<string>();
         var beantwortet = new HashSet<Form>();
-        var uhr = new System.Windows.Forms.Timer { Interval = 50 };
+        uhr = new System.Windows.Forms.Timer { Interval = 50 };
         uhr.Tick += delegate
         {
             Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm" && !beantwortet.Contains(f));
